@@ -34,7 +34,7 @@ public sealed class Level
         for (var i = 0; i < nodes.Length; i++) level.At(nodes[i] = new GameObject("AINode"), new Vector3(i % 5 * 15 - 30, 0, i / 5 * 15 - 30));
         var entrance = level.At(new GameObject("EntranceTeleport"), new Vector3(0, 0, -38)).AddComponent<EntranceTeleport>();
         entrance.entrancePoint = level.At(new GameObject("EntrancePoint"), new Vector3(0, 0, -37)).transform;
-        var door = level.At(new GameObject("Door"), new Vector3(-15, 0, -15));
+        var door = level.At(new GameObject("Door"), new Vector3(0, 0, -15));
         door.AddComponent<DoorLock>();
         level.Door = door.AddComponent<AnimatedObjectTrigger>();
         level.Manager = new GameObject("RoundManager").AddComponent<RoundManager>();

@@ -110,7 +110,7 @@ namespace UnityEngine
             if (worldPositionStays) SetPositionAndRotation(pos, rot);
         }
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
+        public Transform Find(string path) => path.Split('/').Aggregate(this, (t, n) => t?.children.FirstOrDefault(c => c.name == n));
         public new string name => gameObject.name;
     }
 
