@@ -140,7 +140,6 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 MoveTowards(Vector3 a, Vector3 b, float step) { var d = b - a; return d.magnitude <= step ? b : a + d.normalized * step; }
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion
@@ -157,7 +156,7 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) => Axis(y, 0, 1, 0) * Axis(x, 1, 0, 0) * Axis(z, 0, 0, 1);
         public static Quaternion LookRotation(Vector3 forward) { var f = forward.normalized; return Euler(-MathF.Asin(f.y) * Mathf.Rad2Deg, MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg, 0); }
         static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static float Angle(Quaternion a, Quaternion b) => MathF.Acos(Mathf.Min(1, MathF.Abs(Dot(a, b)))) * 2 * Mathf.Rad2Deg;
+        static float Angle(Quaternion a, Quaternion b) => MathF.Acos(Mathf.Min(1, MathF.Abs(Dot(a, b)))) * 2 * Mathf.Rad2Deg;
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t); var d = Dot(a, b);
@@ -189,7 +188,7 @@ namespace UnityEngine
     public struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
     public static class LayerMask { public static readonly string[] Names = new string[32]; public static int NameToLayer(string n) => Array.IndexOf(Names, n); }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public struct RaycastHit { public Vector3 point; public float distance; public Collider collider; }
+    public struct RaycastHit { public Vector3 point; public float distance; }
 
     public class Collider : Component { public bool enabled = true, isTrigger; }
     public sealed class BoxCollider : Collider { public Vector3 center, size = Vector3.one; }

@@ -13,7 +13,7 @@ enum JackState { Roam, Chase, Grab, Retreat }
 
 sealed class JackBehaviour
 {
-    internal const double LostSight = 3, ChaseLimit = 20, GrabTime = 3, RetreatTime = 6;
+    const double LostSight = 3, ChaseLimit = 20, GrabTime = 3, RetreatTime = 6;
     double contact;
     internal JackState State { get; private set; } = JackState.Roam;
     internal int Target { get; private set; } = -1;
