@@ -58,8 +58,10 @@ public sealed class JackTests : IDisposable
     [Fact]
     public void Load_goes_on_without_a_sound()
     {
-        Start();
+        Start(false);
         JackAudio.Initialize(plugin, Path.GetTempPath());
+        level.Manager.dungeonFinishedGeneratingForAllPlayers = true;
+        Level.Run(.1f);
         Assert.Contains("CIRCUS_JACK_AUDIO_MISSING jack-chase.wav", Log);
         Assert.Contains("JACK_READY variant=1", Log);
     }
