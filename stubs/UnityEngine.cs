@@ -191,7 +191,12 @@ namespace UnityEngine
     public struct RaycastHit { public Vector3 point; public float distance; }
 
     public class Collider : Component { public bool enabled = true, isTrigger; }
-    public sealed class BoxCollider : Collider { public Vector3 center, size = Vector3.one; }
+    public sealed class BoxCollider : Collider
+    {
+        public Vector3 center, size = Vector3.one;
+        internal Vector3 min => transform.TransformPoint(center - size / 2);
+        internal Vector3 max => transform.TransformPoint(center + size / 2);
+    }
     public sealed class SphereCollider : Collider { public float radius; public Vector3 center; }
     public sealed class CapsuleCollider : Collider { public float radius, height; public Vector3 center; }
     public sealed class Rigidbody : Component { public bool isKinematic, useGravity = true; }
@@ -209,14 +214,13 @@ namespace UnityEngine
         static float? Cast(Vector3 o, Vector3 d, float max, int mask, Vector3 grow)
         {
             float? best = null;
-            foreach (var box in Object.FindObjectsOfType<BoxCollider>())
+            foreach (var box in Solid(mask))
             {
-                if (!box.enabled || box.isTrigger || (mask & 1 << box.gameObject.layer) == 0) continue;
-                Vector3 a = box.transform.TransformPoint(box.center - box.size / 2), b = box.transform.TransformPoint(box.center + box.size / 2);
+                Vector3 a = box.min, b = box.max;
                 float near = float.NegativeInfinity, far = float.PositiveInfinity;
                 for (var i = 0; i < 3; i++)
                 {
-                    float lo = Mathf.Min(At(a, i), At(b, i)) - At(grow, i), hi = Mathf.Max(At(a, i), At(b, i)) + At(grow, i), s = At(o, i), v = At(d, i);
+                    float lo = At(a, i) - At(grow, i), hi = At(b, i) + At(grow, i), s = At(o, i), v = At(d, i);
                     if (Mathf.Abs(v) < 1e-7f) { if (s < lo || s > hi) far = -1; continue; }
                     float t0 = (lo - s) / v, t1 = (hi - s) / v;
                     near = Mathf.Max(near, Mathf.Min(t0, t1)); far = Mathf.Min(far, Mathf.Max(t0, t1));
@@ -226,6 +230,7 @@ namespace UnityEngine
             }
             return best;
         }
+        internal static IEnumerable<BoxCollider> Solid(int mask) => Object.FindObjectsOfType<BoxCollider>().Where(b => b.enabled && !b.isTrigger && (mask & 1 << b.gameObject.layer) != 0);
         static float At(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
@@ -370,11 +375,9 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 source, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit { distance = float.PositiveInfinity };
-            foreach (var box in Object.FindObjectsOfType<BoxCollider>())
+            foreach (var box in Physics.Solid(-1))
             {
-                if (!box.enabled || box.isTrigger) continue;
-                Vector3 a = box.transform.TransformPoint(box.center - box.size / 2), b = box.transform.TransformPoint(box.center + box.size / 2);
-                var p = new Vector3(Mathf.Clamp(source.x, Mathf.Min(a.x, b.x), Mathf.Max(a.x, b.x)), Mathf.Max(a.y, b.y), Mathf.Clamp(source.z, Mathf.Min(a.z, b.z), Mathf.Max(a.z, b.z)));
+                Vector3 a = box.min, b = box.max, p = new(Mathf.Clamp(source.x, a.x, b.x), b.y, Mathf.Clamp(source.z, a.z, b.z));
                 var d = Vector3.Distance(p, source);
                 if (d <= maxDistance && d < hit.distance) hit = new NavMeshHit { position = p, distance = d };
             }
