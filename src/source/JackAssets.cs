@@ -52,7 +52,8 @@ sealed class SkinPartition
         for (var i = 0; i < head.Length; i++) for (var b = i; b >= 0 && !head[i]; b = body.Parents[b]) head[i] = b == 5;
         var lod = body.Lods[level]; var score = new float[lod.Vertices.Length / 8];
         for (var k = 0; k < lod.Bones.Length; k++) score[k / 4] += head[lod.Bones[k]] ? lod.Weights[k] : -lod.Weights[k];
-        int[][] Pick(bool h) => lod.Indices.Select(s => s.Where((_, j) => score[s[j -= j % 3]] + score[s[j + 1]] + score[s[j + 2]] > 0 == h).ToArray()).ToArray();
+        int[][] Pick(bool h) => lod.Indices.Select(s => Enumerable.Range(0, s.Length / 3)
+            .Where(t => score[s[3 * t]] + score[s[3 * t + 1]] + score[s[3 * t + 2]] > 0 == h).SelectMany(t => s.Skip(3 * t).Take(3)).ToArray()).ToArray();
         return new SkinPartition { Body = Pick(false), Head = Pick(true) };
     }
 }
