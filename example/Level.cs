@@ -45,7 +45,7 @@ public sealed class Level
     }
 
     GameObject At(GameObject g, Vector3 position) { g.transform.SetParent(Dungeon.transform, false); g.transform.position = position; return g; }
-    void Box(Vector3 center, Vector3 size) { var g = At(new GameObject("Box"), center); g.layer = 8; g.AddComponent<BoxCollider>().size = size; }
+    public void Box(Vector3 center, Vector3 size) { var g = At(new GameObject("Box"), center); g.layer = 8; g.AddComponent<BoxCollider>().size = size; }
     PlayerControllerB Player(ulong id, Vector3 position, bool inside)
     {
         var g = new GameObject("Player" + id);

@@ -44,8 +44,6 @@ public sealed class JackTests : IDisposable
         p.transform.rotation = Quaternion.LookRotation(new Vector3(-side, 0, 0));
     }
 
-    static void Box(Vector3 center, Vector3 size) { var g = new GameObject("Box") { layer = 8 }; g.transform.position = center; g.AddComponent<BoxCollider>().size = size; }
-
     [Fact]
     public void Load_starts_the_logger_clips_and_scanner_patch()
     {
@@ -165,7 +163,7 @@ public sealed class JackTests : IDisposable
     public void Roam_does_not_see_a_player_behind_a_wall()
     {
         Start();
-        Box(Body().position + new Vector3(4, 1.5f, 0), new Vector3(.2f, 3, 6));
+        level.Box(Body().position + new Vector3(4, 1.5f, 0), new Vector3(.2f, 3, 6));
         Place(level.Local, 8);
         Level.Run(.5f);
         Assert.Contains("state=Roam", Jack.Status);
@@ -221,10 +219,10 @@ public sealed class JackTests : IDisposable
         Start();
         Place(level.Local, 2.5f);
         var at = level.Local.transform.position;
-        if (place == "height") { Box(at + new Vector3(0, .25f, 0), new Vector3(1, .5f, 1)); level.Local.transform.position = at + Vector3.up * .5f; }
+        if (place == "height") { level.Box(at + new Vector3(0, .25f, 0), new Vector3(1, .5f, 1)); level.Local.transform.position = at + Vector3.up * .5f; }
         if (place == "entrance") level.Local.transform.position = new Vector3(0, 0, -34);
         if (place == "air") level.Local.thisController.isGrounded = false;
-        if (place == "wall") Box(at - new Vector3(.5f, -.5f, 0), new Vector3(.1f, 1, 2));
+        if (place == "wall") level.Box(at - new Vector3(.5f, -.5f, 0), new Vector3(.1f, 1, 2));
         if (place == "released") JackDirector.Released(level.Local, Time.time);
         Assert.Equal(safe, SafeGrab(level.Local));
     }
