@@ -298,7 +298,7 @@ static class JackAudio
     internal static AudioClip Chase, Scare, Step;
     internal static void Initialize(MonoBehaviour runtime, string directory)
     {
-        string seven = Path.Combine(directory, "audio", "jack-26-38.wav"); string audio = File.Exists(seven) ? seven : Path.Combine(directory, "audio", "effects", "jack-chase.wav");
+        string preferred = Path.Combine(directory, "audio", "jack-26-38.wav"); string audio = File.Exists(preferred) ? preferred : Path.Combine(directory, "audio", "effects", "jack-chase.wav");
         runtime.StartCoroutine(Load(audio, c => Chase = c));
         runtime.StartCoroutine(Load(Path.Combine(directory, "audio", "effects", "jack-scare.wav"), c => Scare = c));
         runtime.StartCoroutine(Load(Path.Combine(directory, "audio", "effects", "jack-step.wav"), c => Step = c));
