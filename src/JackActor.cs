@@ -131,7 +131,7 @@ namespace JackSkellington
             rigidbody.isKinematic = true;
             rigidbody.useGravity = false;
             scan = JackScanNodes.Configure(root.transform, "JackScanNode", Vector3.up * (2.25f * scale),
-                id == 0 ? "Jack Skellington" : "Pumpkin King", 1, true, 45);
+                id == 0 ? "Jack Skellington" : "Pumpkin King", 1, true, JackScanNodes.MobRange);
             voice = Source("ChaseVoice", .47f, 3, 24);
             voice.loop = true;
             scare = Source("Scare", .6f, 2, 18);
@@ -159,7 +159,7 @@ namespace JackSkellington
             receivedRotation = root.transform.rotation;
             root.SetActive(enabled);
             Register();
-            JackPlugin.Log.LogInfo("JACK_READY variant=" + id + " enabled=" + enabled + " host=" + Host + " height=" + (2.8f * scale) + " world=" + world.Key);
+            JackPlugin.Log.LogInfo("JACK_READY variant=" + id + " enabled=" + enabled + " host=" + Host + " height=" + Height + " world=" + world.Key);
         }
 
         private AudioSource Source(string name, float volume, float min, float max)
