@@ -17,7 +17,7 @@ public sealed class JackHitbox : MonoBehaviour, IHittable
 [HarmonyPatch(typeof(HUDManager), "AssignNewNodes")]
 static class JackScanner
 {
-    static readonly System.Action<HUDManager, ScanNodeProperties, int, PlayerControllerB> attempt = AccessTools.MethodDelegate<System.Action<HUDManager, ScanNodeProperties, int, PlayerControllerB>>(AccessTools.Method(typeof(HUDManager), "AttemptScanNode"));
+    static readonly Action<HUDManager, ScanNodeProperties, int, PlayerControllerB> attempt = AccessTools.MethodDelegate<Action<HUDManager, ScanNodeProperties, int, PlayerControllerB>>(AccessTools.Method(typeof(HUDManager), "AttemptScanNode"));
     [HarmonyPostfix]
     static void Postfix(HUDManager __instance, PlayerControllerB playerScript)
     {
@@ -159,7 +159,7 @@ static class JackSkins
             for (var i = 0; i < count; i++)
             {
                 v[i] = V(asset.Vertices, i * 8); n[i] = V(asset.Vertices, i * 8 + 3); uv[i] = new(asset.Vertices[i * 8 + 6], asset.Vertices[i * 8 + 7]);
-                var o = i * 4; weights[i] = new BoneWeight { boneIndex0 = (int)asset.Bones[o], boneIndex1 = (int)asset.Bones[o + 1], boneIndex2 = (int)asset.Bones[o + 2], boneIndex3 = (int)asset.Bones[o + 3], weight0 = asset.Weights[o], weight1 = asset.Weights[o + 1], weight2 = asset.Weights[o + 2], weight3 = asset.Weights[o + 3] };
+                var o = i * 4; weights[i] = new BoneWeight { boneIndex0 = asset.Bones[o], boneIndex1 = asset.Bones[o + 1], boneIndex2 = asset.Bones[o + 2], boneIndex3 = asset.Bones[o + 3], weight0 = asset.Weights[o], weight1 = asset.Weights[o + 1], weight2 = asset.Weights[o + 2], weight3 = asset.Weights[o + 3] };
             }
             var classified = SkinPartition.Split(body, level);
             var bind = body.BindPositions.Select(p => Matrix4x4.Translate(-V(p))).ToArray();
@@ -231,7 +231,7 @@ static class JackSkins
                 {
                     var rendererObject = new GameObject(mesh.name); rendererObject.transform.SetParent(parentTransform, false);
                     var renderer = rendererObject.AddComponent<SkinnedMeshRenderer>();
-                    renderer.sharedMesh = mesh; renderer.bones = view.Bones; renderer.rootBone = view.Bones[0]; renderer.quality = UnityEngine.SkinQuality.Bone4;
+                    renderer.sharedMesh = mesh; renderer.bones = view.Bones; renderer.rootBone = view.Bones[0]; renderer.quality = SkinQuality.Bone4;
                     renderer.sharedMaterials = data.Lods[level].Materials.Select(i => materials[i]).ToArray();
                     renderer.localBounds = new Bounds(new Vector3(0, 1.4f, 0), new Vector3(6, 6, 6));
                     renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = true;
@@ -303,10 +303,10 @@ static class JackAudio
         runtime.StartCoroutine(Load(Path.Combine(directory, "audio", "effects", "jack-scare.wav"), c => Scare = c));
         runtime.StartCoroutine(Load(Path.Combine(directory, "audio", "effects", "jack-step.wav"), c => Step = c));
     }
-    static System.Collections.IEnumerator Load(string file, System.Action<AudioClip> receive)
+    static System.Collections.IEnumerator Load(string file, Action<AudioClip> receive)
     {
         if (!File.Exists(file)) { JackPlugin.Log.LogWarning("CIRCUS_JACK_AUDIO_MISSING " + Path.GetFileName(file)); yield break; }
-        using var request = UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(new System.Uri(file).AbsoluteUri, AudioType.WAV);
+        using var request = UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(new Uri(file).AbsoluteUri, AudioType.WAV);
         yield return request.SendWebRequest();
         if (request.result != UnityEngine.Networking.UnityWebRequest.Result.Success) { JackPlugin.Log.LogWarning("CIRCUS_JACK_AUDIO_FAILED " + request.error); yield break; }
         receive(UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(request));
