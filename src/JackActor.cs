@@ -320,14 +320,14 @@ namespace JackSkellington
             if (state == JackState.Chase) { if (!SetRoute(lastSeenPosition)) agent.ResetPath(); return; }
             OpenNearbyDoors();
             if (agent.hasPath && agent.remainingDistance > 2) return;
-            var chased = StartOfRound.Instance.allPlayerScripts.Where(Valid).OrderBy(p => (p.transform.position - root.transform.position).sqrMagnitude).FirstOrDefault();
+            var nearest = StartOfRound.Instance.allPlayerScripts.Where(Valid).OrderBy(p => (p.transform.position - root.transform.position).sqrMagnitude).FirstOrDefault();
             for (var attempts = 0; attempts < 18; attempts++)
             {
                 var p = waypoints[random.Next(waypoints.Count)];
                 var distance = Vector3.Distance(root.transform.position, p);
                 if (distance < 12 || distance > 105) continue;
-                if (chased != null && state == JackState.Roam && attempts < 12 && Vector3.Distance(p, chased.transform.position) > 35) continue;
-                if (chased != null && state == JackState.Retreat && Vector3.Distance(p, chased.transform.position) < 18) continue;
+                if (nearest != null && state == JackState.Roam && attempts < 12 && Vector3.Distance(p, nearest.transform.position) > 35) continue;
+                if (nearest != null && state == JackState.Retreat && Vector3.Distance(p, nearest.transform.position) < 18) continue;
                 if (SetRoute(p)) return;
             }
             agent.ResetPath();
@@ -535,7 +535,7 @@ namespace JackSkellington
             {
                 var seed = world.Seed;
                 var key = world.KeyHash;
-                var hunted = (byte)(enabled ? 1 : 0);
+                var active = (byte)(enabled ? 1 : 0);
                 var state = (int)mind.State;
                 var target = mind.Target;
                 var stateSince = mind.Since;
@@ -544,7 +544,7 @@ namespace JackSkellington
                 var rotation = root.transform.rotation;
                 writer.WriteValueSafe(ref seed);
                 writer.WriteValueSafe(ref key);
-                writer.WriteValueSafe(ref hunted);
+                writer.WriteValueSafe(ref active);
                 writer.WriteValueSafe(ref scale);
                 writer.WriteValueSafe(ref clock);
                 writer.WriteValueSafe(ref state);
@@ -563,7 +563,7 @@ namespace JackSkellington
             if (Host || sender != NetworkManager.ServerClientId || root == null || JackDirector.World != world || world == null || reader.Length < 69) return;
             reader.ReadValueSafe(out int seed);
             reader.ReadValueSafe(out int key);
-            reader.ReadValueSafe(out byte hunted);
+            reader.ReadValueSafe(out byte active);
             reader.ReadValueSafe(out float receivedScale);
             reader.ReadValueSafe(out double packet);
             reader.ReadValueSafe(out int receivedState);
@@ -572,11 +572,11 @@ namespace JackSkellington
             reader.ReadValueSafe(out uint packetSequence);
             reader.ReadValueSafe(out Vector3 pos);
             reader.ReadValueSafe(out Quaternion rot);
-            if (seed != world.Seed || key != world.KeyHash || hunted > 1 || !float.IsFinite(receivedScale) || receivedScale < .6f || receivedScale > 2 || receivedState < 0 || receivedState > 3 || double.IsNaN(packet) || double.IsInfinity(packet) || packet <= lastPacket || stateSince > packet || double.IsNaN(stateSince) || double.IsInfinity(stateSince)) return;
+            if (seed != world.Seed || key != world.KeyHash || active > 1 || !float.IsFinite(receivedScale) || receivedScale < .6f || receivedScale > 2 || receivedState < 0 || receivedState > 3 || double.IsNaN(packet) || double.IsInfinity(packet) || packet <= lastPacket || stateSince > packet || double.IsNaN(stateSince) || double.IsInfinity(stateSince)) return;
             if (!float.IsFinite(pos.x) || !float.IsFinite(pos.y) || !float.IsFinite(pos.z) || !waypoints.Any(p => (p - pos).sqrMagnitude < 220f * 220f)) return;
-            var angle = rot.x * rot.x + rot.y * rot.y + rot.z * rot.z + rot.w * rot.w;
-            if (!float.IsFinite(angle) || angle < .9f || angle > 1.1f || receivedTarget < -1 || receivedTarget >= StartOfRound.Instance.allPlayerScripts.Length) return;
-            enabled = hunted == 1;
+            var lengthSquared = rot.x * rot.x + rot.y * rot.y + rot.z * rot.z + rot.w * rot.w;
+            if (!float.IsFinite(lengthSquared) || lengthSquared < .9f || lengthSquared > 1.1f || receivedTarget < -1 || receivedTarget >= StartOfRound.Instance.allPlayerScripts.Length) return;
+            enabled = active == 1;
             scale = receivedScale;
             view.SetScale(receivedScale);
             body.radius = .32f * receivedScale;
