@@ -218,12 +218,12 @@ static class JackSkins
                 {
                     var child = new GameObject(key + "LOD" + level); child.transform.SetParent(alternative.transform, false);
                     child.AddComponent<MeshFilter>().sharedMesh = source.Meshes[level];
-                    var rendererRef = child.AddComponent<MeshRenderer>();
-                    rendererRef.sharedMaterials = source.Data.Lods[level].Materials.Select(i => source.Materials[i]).ToArray();
-                    rendererRef.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                    headLods[level] = new LOD(thresholds[level], new Renderer[] { rendererRef });
+                    var renderer = child.AddComponent<MeshRenderer>();
+                    renderer.sharedMaterials = source.Data.Lods[level].Materials.Select(i => source.Materials[i]).ToArray();
+                    renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    headLods[level] = new LOD(thresholds[level], new Renderer[] { renderer });
                 }
-                var group2 = alternative.AddComponent<LODGroup>(); group2.SetLODs(headLods); group2.size = 1f; group2.localReferencePoint = Vector3.zero; return alternative;
+                var headGroup = alternative.AddComponent<LODGroup>(); headGroup.SetLODs(headLods); headGroup.size = 1f; headGroup.localReferencePoint = Vector3.zero; return alternative;
             }
             for (var level = 0; level < bodies.Length; level++)
             {
